@@ -226,8 +226,8 @@ public partial class MainWindow : Window
         var evaluation = FormModel.Evaluate(ReadState());
         if (evaluation.Input is null)
         {
-            foreach (var error in evaluation.Errors)
-                _touched.Add(error.Field);
+            foreach (var fieldError in evaluation.Errors)
+                _touched.Add(fieldError.Field);
             Refresh();
             return;
         }
@@ -258,7 +258,7 @@ public partial class MainWindow : Window
         {
             var outcome = RunOutcome.From(_steps.Select(s => s.State));
             Result.Text = outcome.Text;
-            Result.Foreground = outcome.Kind == OutcomeKind.Failed
+            Result.Foreground = outcome.Kind == OutcomeKind.NotCompleted
                 ? Token("DestructiveBrush")
                 : Token("ForegroundBrush");
         }

@@ -71,8 +71,3 @@ internal static class ShortcutRules
                 g.Count()))
             .ToList();
 }
-
-/// <summary>One folder to scan for CygNet shortcuts.</summary>
-internal sealed record ShortcutFolder(string Path, bool Recurse);
-
-internal sealed record CygNetShortcut(string File, string AppsName);
