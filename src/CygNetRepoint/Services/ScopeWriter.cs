@@ -16,7 +16,7 @@ internal static class ScopeWriter
     /// The registry keys one scope backs up before it writes, relative to the CygNet
     /// registry root.
     /// </summary>
-    public static IReadOnlyList<string> KeysToBack(bool machine)
+    public static IReadOnlyList<string> KeysToBackUp(bool machine)
     {
         return machine ? new[] { "Domains", "Net" } : ["Domains"];
     }
@@ -33,7 +33,7 @@ internal static class ScopeWriter
     {
         var problems = new List<string>();
 
-        foreach (var key in KeysToBack(machine))
+        foreach (var key in KeysToBackUp(machine))
         {
             var problem = BackUp(cygNet, key, cygNetRegistryPath, System.IO.Path.Combine(backupDir, filePrefix + "_" + key + ".reg"), export, log);
             if (problem != null)

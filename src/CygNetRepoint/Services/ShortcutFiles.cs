@@ -51,8 +51,7 @@ internal static class ShortcutFiles
                 try
                 {
                     dynamic shortcut = shell.CreateShortcut(lnk);
-                    string target = (string)shortcut.TargetPath;
-                    string? name = ShortcutRules.AppsNameOf(target, (string)shortcut.Arguments);
+                    string? name = ShortcutRules.AppsNameOf((string)shortcut.TargetPath, (string)shortcut.Arguments);
                     if (name != null) found.Add(new CygNetShortcut(lnk, name));
                 }
                 catch
@@ -107,7 +106,7 @@ internal static class ShortcutFiles
             if (!Directory.Exists(dir))
                 continue;
 
-            var options = new System.IO.EnumerationOptions
+            var options = new EnumerationOptions
             {
                 RecurseSubdirectories = recurse,
                 IgnoreInaccessible = true
